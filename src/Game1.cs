@@ -559,9 +559,13 @@ namespace MatchingFrenzy
                                         // Each frame DropExtraBlocks is set, the row is built from
                                         // ExtraBlocks. ExtraBlocks is then zeroed, so later frames
                                         // add no more blocks and only move the row down.
+                                        // One seed for the whole row, so that every block gets
+                                        // the same shift and the row stays in one piece.
+                                        int seed = (int)DateTime.Now.Ticks;
+
                                         for (int index = 0; index < _player2.ExtraBlocks; index++)
                                         {
-                                            Random random = new Random((int)DateTime.Now.Ticks);
+                                            Random random = new Random(seed);
                                             Color colorToDrop = Color.White;
 
                                             switch (random.Next(0, 4))
@@ -1069,9 +1073,12 @@ namespace MatchingFrenzy
             // and drop are skipped until they land.
             if (player.DropExtraBlocks)
             {
+                // One seed for the whole row, as on the computer's side.
+                int seed = (int)DateTime.Now.Ticks;
+
                 for (int index = 0; index < player.ExtraBlocks; index++)
                 {
-                    Random random = new Random((int)DateTime.Now.Ticks);
+                    Random random = new Random(seed);
                     Color colorToDrop = Color.White;
 
                     switch (random.Next(0, 4))
