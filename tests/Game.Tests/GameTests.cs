@@ -67,6 +67,24 @@ namespace MatchingFrenzy.Tests
             yield return Release(PlayerIndex.One, Buttons.DPadDown);
         }
 
+        /// <summary>
+        /// Plays as a paid copy: the test's own call takes the stand-in out of trial mode, and the
+        /// copy is a trial again when the game ends.
+        /// </summary>
+        static void PlayFullVersion(Func<Game1, IEnumerable<Func<bool>>> script, Func<GameState, IEnumerable<Func<bool>>> start)
+        {
+            Guide.IsTrialMode = false;
+
+            try
+            {
+                GameRun.Play(script, start);
+            }
+            finally
+            {
+                Guide.IsTrialMode = true;
+            }
+        }
+
         [Fact]
         public void Start_TitleFadesInWithItsSong()
         {
@@ -296,16 +314,7 @@ namespace MatchingFrenzy.Tests
         [Fact]
         public void Stages_PastTheLastShowsFinishTimeAndABeginsAgain()
         {
-            Guide.IsTrialMode = false;
-
-            try
-            {
-                GameRun.Play(Script, ToMatch);
-            }
-            finally
-            {
-                Guide.IsTrialMode = true;
-            }
+            PlayFullVersion(Script, ToMatch);
 
             IEnumerable<Func<bool>> Script(Game1 game)
             {
@@ -418,16 +427,7 @@ namespace MatchingFrenzy.Tests
         [Fact]
         public void Trial_FullVersionHasNoUnlockAndPlaysStageFour()
         {
-            Guide.IsTrialMode = false;
-
-            try
-            {
-                GameRun.Play(Script, ToMenu);
-            }
-            finally
-            {
-                Guide.IsTrialMode = true;
-            }
+            PlayFullVersion(Script, ToMenu);
 
             IEnumerable<Func<bool>> Script(Game1 game)
             {
