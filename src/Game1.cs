@@ -559,13 +559,14 @@ namespace MatchingFrenzy
                                         // Each frame DropExtraBlocks is set, the row is built from
                                         // ExtraBlocks. ExtraBlocks is then zeroed, so later frames
                                         // add no more blocks and only move the row down.
-                                        // One seed for the whole row, so that every block gets
-                                        // the same shift and the row stays in one piece.
+                                        // One seed for the whole row's shift, so that the row
+                                        // stays in one piece, and one generator for the colours,
+                                        // so that each block draws its own.
                                         int seed = (int)DateTime.Now.Ticks;
+                                        Random random = new Random(seed);
 
                                         for (int index = 0; index < _player2.ExtraBlocks; index++)
                                         {
-                                            Random random = new Random(seed);
                                             Color colorToDrop = Color.White;
 
                                             switch (random.Next(0, 4))
@@ -585,11 +586,11 @@ namespace MatchingFrenzy
                                             }
 
                                             // The random offset keeps the whole row inside nine
-                                            // columns. With 3 blocks the start shift is 0 to 5
-                                            // cells, so the last block's x is at most 415 + 125 +
-                                            // 75 = 615. With 9 blocks Next(0, 0) gives 0 and the
+                                            // columns. With 3 blocks the start shift is 0 to 6
+                                            // cells, so the last block's x is at most 415 + 150 +
+                                            // 75 = 640. With 9 blocks Next(0, 1) gives 0 and the
                                             // row fills 440 to 640.
-                                            int randomPosition = random.Next(0, 9 - _player2.ExtraBlocks) * 25;
+                                            int randomPosition = new Random(seed).Next(0, 10 - _player2.ExtraBlocks) * 25;
 
                                             _player2.ExtraBlocksToDrop.Add(new Block()
                                             {
@@ -1032,12 +1033,15 @@ namespace MatchingFrenzy
                                 _gameState.GameOver = false;
 
                                 // Past stage 25 the whole run restarts from stage 1 with the first
-                                // tier's shape count and speed.
+                                // tier's shape count, speed and song, and its own start time.
                                 if (_currentStage > 25)
                                 {
                                     _currentStage = 1;
                                     _howManyShapes = 1;
                                     _speed = 1;
+                                    _stage.CurrentSong = SongSelection.Stage1;
+                                    MediaPlayer.Play(_stage.StageSong);
+                                    _gameState.GameStartedAt = DateTime.Now;
                                 }
 
                                 ResetGame();
@@ -1073,12 +1077,13 @@ namespace MatchingFrenzy
             // and drop are skipped until they land.
             if (player.DropExtraBlocks)
             {
-                // One seed for the whole row, as on the computer's side.
+                // One seed for the whole row's shift and one generator for the colours, as on the
+                // computer's side.
                 int seed = (int)DateTime.Now.Ticks;
+                Random random = new Random(seed);
 
                 for (int index = 0; index < player.ExtraBlocks; index++)
                 {
-                    Random random = new Random(seed);
                     Color colorToDrop = Color.White;
 
                     switch (random.Next(0, 4))
@@ -1099,8 +1104,8 @@ namespace MatchingFrenzy
 
                     // Same placement rule as the computer's side: x = leftBounds - 25 + shift +
                     // (index + 1) * 25. The first block lands in the left column plus a random
-                    // shift of up to 8 - ExtraBlocks cells.
-                    int randomPosition = random.Next(0, 9 - player.ExtraBlocks) * 25;
+                    // shift of up to 9 - ExtraBlocks cells.
+                    int randomPosition = new Random(seed).Next(0, 10 - player.ExtraBlocks) * 25;
 
                     player.ExtraBlocksToDrop.Add(new Block()
                     {
@@ -1203,9 +1208,9 @@ namespace MatchingFrenzy
                     }
                 }
 
-                // The opponent's fade is also advanced here, so with both sides played through
-                // this method it moves twice per frame.
-                if (opponent.RemovingBlocks)
+                // The opponent's fade is also advanced here, unless in two-player mode, where
+                // both sides are played through this method and each advances its own.
+                if (opponent.RemovingBlocks && !_gameState.TwoPlayerMode)
                 {
                     foreach (Block block in opponent.BlocksToRemoveList)
                     {
@@ -1232,7 +1237,7 @@ namespace MatchingFrenzy
                 }
                 else
                 {
-                    if (opponent.BlocksToFade.Count > 0)
+                    if (opponent.BlocksToFade.Count > 0 && !_gameState.TwoPlayerMode)
                     {
                         opponent.BlocksToFade.Clear();
                     }
@@ -1340,9 +1345,9 @@ namespace MatchingFrenzy
                     }
                 }
 
-                // This runs after the demo block, so in an unpaused demo Drop is called twice per
-                // frame. A dismissed message also lets play resume in this same frame.
-                if (!_gameState.Paused)
+                // The demo drops its piece in the block above, so this runs outside the demo. The
+                // last dismissed message ends the demo and lets play resume in this same frame.
+                if (!_gameState.Paused && !_gameState.Demo)
                 {
                     Drop(gameTime, dropTime, player, opponent);
                 }
@@ -1777,9 +1782,12 @@ namespace MatchingFrenzy
                     position.Y = GraphicsDevice.Viewport.TitleSafeArea.Y + 100;
                     string messageToDisplay = string.Empty;
 
-                    // Draw pixel for reuse.
-                    _gameState.BackgroundTexture = new Texture2D(GraphicsDevice, 1, 1);
-                    _gameState.BackgroundTexture.SetData(new[] { Color.White });
+                    // Draw pixel for reuse, made on the first frame only.
+                    if (_gameState.BackgroundTexture == null)
+                    {
+                        _gameState.BackgroundTexture = new Texture2D(GraphicsDevice, 1, 1);
+                        _gameState.BackgroundTexture.SetData(new[] { Color.White });
+                    }
 
                     if (_gameState.AwaitingForPlayerTwo)
                     {
@@ -1796,10 +1804,10 @@ namespace MatchingFrenzy
                         {
                             if (_currentStage > 25)
                             {
-                                // The finish time shows only the Minutes and Seconds parts of the
-                                // span.
+                                // The finish time shows the whole minutes of the span, hours
+                                // included, and its Seconds part.
                                 TimeSpan gameCompletedTime = _gameState.GameEndedAt - _gameState.GameStartedAt;
-                                messageToDisplay = string.Format(CultureInfo.InvariantCulture, "Congratulations you won\nFinish time:\n{0} Minutes, {1} Seconds\nPress A to begin new game.\nPress Back to exit.", gameCompletedTime.Minutes, gameCompletedTime.Seconds);
+                                messageToDisplay = string.Format(CultureInfo.InvariantCulture, "Congratulations you won\nFinish time:\n{0} Minutes, {1} Seconds\nPress A to begin new game.\nPress Back to exit.", (int)gameCompletedTime.TotalMinutes, gameCompletedTime.Seconds);
                                 size = _gameState.MainFont.MeasureString(string.Format(CultureInfo.InvariantCulture, messageToDisplay));
                             }
                             else

@@ -4,6 +4,7 @@ using System.IO;
 using MatchingFrenzy.Objects;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
@@ -152,6 +153,12 @@ namespace MatchingFrenzy.Tests
                 yield return () => computer.DroppedBlocks.Exists(block => block.Rectangle.Width > 0);
                 Assert.All(computer.DroppedBlocks.FindAll(block => block.Rectangle.Width > 0),
                     block => Assert.InRange(block.Rectangle.X, 440, 640));
+
+                // The pixel that the match screen draws its text boxes with is made once, not
+                // every frame.
+                Texture2D pixel = Field<GameState>(game, "_gameState").BackgroundTexture;
+                yield return Wait(10);
+                Assert.Same(pixel, Field<GameState>(game, "_gameState").BackgroundTexture);
             }
         }
 
