@@ -77,7 +77,7 @@ namespace MatchingFrenzy
         {
             // Adding 4 per frame takes the fade from 0 to 255 in 64 frames, about a second at 60
             // fps. The clamp keeps the byte cast from wrapping past 255.
-            _gameState.Alpha = (byte)MathHelper.Clamp(_gameState.Alpha + 4, 0, 255);
+            _gameState.Alpha = (byte)MathHelper.Clamp(_gameState.Alpha + 4, GameState.MIN_FADE, GameState.MAX_FADE);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace MatchingFrenzy
         {
             // The clamp stops Alpha - 4 from going below 0, where the byte cast would wrap to a
             // high value and make the screen flash.
-            _gameState.Alpha = (byte)MathHelper.Clamp(_gameState.Alpha - 4, 0, 255);
+            _gameState.Alpha = (byte)MathHelper.Clamp(_gameState.Alpha - 4, GameState.MIN_FADE, GameState.MAX_FADE);
         }
 
         /// <summary>
@@ -311,12 +311,12 @@ namespace MatchingFrenzy
             {
                 // The title fades in first. Start is only read once Alpha reaches exactly 255,
                 // which happens because FadeIn clamps at 255.
-                if (_gameState.Alpha < 255 && !_gameState.GamePressStart)
+                if (_gameState.Alpha < GameState.MAX_FADE && !_gameState.GamePressStart)
                 {
                     FadeIn();
                 }
 
-                if (_gameState.Alpha == 255 && !_gameState.GamePressStart)
+                if (_gameState.Alpha == GameState.MAX_FADE && !_gameState.GamePressStart)
                 {
                     // All four pads are polled so whoever presses Start becomes player one. If
                     // several press in the same frame, the highest index wins because the loop
@@ -406,7 +406,7 @@ namespace MatchingFrenzy
                 // runs and the board freezes under the unlock prompt.
                 if (_gameState.GameStart && Guide.IsTrialMode && _currentStage <= 3 || _gameState.GameStart && !Guide.IsTrialMode && _currentStage <= 3 || !Guide.IsTrialMode && _currentStage > 3)
                 {
-                    if (_gameState.Alpha < 255)
+                    if (_gameState.Alpha < GameState.MAX_FADE)
                     {
                         FadeIn();
                     }
@@ -1189,7 +1189,7 @@ namespace MatchingFrenzy
                         Color newColor = block.Color;
                         // Alpha drops by 4 per frame, so a fully opaque block takes 64 frames to
                         // fade. The clamp keeps the byte from wrapping below 0.
-                        newColor.A = (byte)MathHelper.Clamp(block.Color.A - 4, 0, 255);
+                        newColor.A = (byte)MathHelper.Clamp(block.Color.A - 4, GameState.MIN_FADE, GameState.MAX_FADE);
                         block.Color = newColor;
 
                         // Fading stops as soon as any block reaches alpha 0. The list is cleared
@@ -1226,7 +1226,7 @@ namespace MatchingFrenzy
                     foreach (Block block in opponent.BlocksToFade)
                     {
                         Color newColor = block.Color;
-                        newColor.A = (byte)MathHelper.Clamp(block.Color.A - 4, 0, 255);
+                        newColor.A = (byte)MathHelper.Clamp(block.Color.A - 4, GameState.MIN_FADE, GameState.MAX_FADE);
                         block.Color = newColor;
 
                         if (block.Color.A <= 0)
