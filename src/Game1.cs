@@ -1414,7 +1414,7 @@ namespace MatchingFrenzy
                                 if (player.BlocksDropped > 0 && _gameState.Demo && !_gameState.Paused)
                                 {
                                     _gameState.Paused = true;
-                                    _gameState.NextMessage = (int)MathHelper.Clamp(_gameState.NextMessage + 1, 0, _gameState.Messages.Count - 1);
+                                    _gameState.NextMessage = MathHelper.Clamp(_gameState.NextMessage + 1, 0, _gameState.Messages.Count - 1);
                                 }
                             }
                         }
