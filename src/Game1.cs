@@ -1015,6 +1015,17 @@ namespace MatchingFrenzy
                             // current tier is played again.
                             if (GamePad.GetState(_gameState.PlayerIndex).Buttons.A == ButtonState.Pressed && !_gameState.ShowControlsInfo)
                             {
+                                // Past stage 25 the whole run restarts from stage 1 with the first
+                                // tier's shape count, speed and song, and its own start time.
+                                if (_currentStage > 25)
+                                {
+                                    _currentStage = 1;
+                                    _howManyShapes = 1;
+                                    _speed = 1;
+                                    _stage.CurrentSong = SongSelection.Stage1;
+                                    _gameState.GameStartedAt = DateTime.Now;
+                                }
+
                                 switch (_stage.CurrentSong)
                                 {
                                     case SongSelection.Stage1:
@@ -1031,18 +1042,6 @@ namespace MatchingFrenzy
                                 }
 
                                 _gameState.GameOver = false;
-
-                                // Past stage 25 the whole run restarts from stage 1 with the first
-                                // tier's shape count, speed and song, and its own start time.
-                                if (_currentStage > 25)
-                                {
-                                    _currentStage = 1;
-                                    _howManyShapes = 1;
-                                    _speed = 1;
-                                    _stage.CurrentSong = SongSelection.Stage1;
-                                    MediaPlayer.Play(_stage.StageSong);
-                                    _gameState.GameStartedAt = DateTime.Now;
-                                }
 
                                 ResetGame();
                             }

@@ -332,6 +332,7 @@ namespace MatchingFrenzy.Tests
                     SetField(game, "_currentStage", 25);
                     SetField(game, "_howManyShapes", 3);
                     SetField(game, "_speed", 3.0);
+                    Field<Stage>(game, "_stage").CurrentSong = SongSelection.Stage3;
                     Field<Player>(game, "_player").CurrentDropTime = FROZEN;
                     FillTopRow(Field<Player>(game, "_player2"), 440);
                 });
@@ -344,6 +345,7 @@ namespace MatchingFrenzy.Tests
                 Assert.Equal(1, Field<int>(game, "_currentStage"));
                 Assert.Equal(1, Field<int>(game, "_howManyShapes"));
                 Assert.Equal(1.0, Field<double>(game, "_speed"));
+                Assert.Same(Field<Stage>(game, "_stage").StageSong, MediaPlayer.Queue.ActiveSong);
             }
         }
 
