@@ -564,6 +564,12 @@ namespace MatchingFrenzy
                                         // so that each block draws its own.
                                         int seed = (int)DateTime.Now.Ticks;
                                         Random random = new Random(seed);
+                                        // The random offset keeps the whole row inside nine
+                                        // columns. With 3 blocks the start shift is 0 to 6
+                                        // cells, so the last block's x is at most 415 + 150 +
+                                        // 75 = 640. With 9 blocks Next(0, 1) gives 0 and the
+                                        // row fills 440 to 640.
+                                        int randomPosition = new Random(seed).Next(0, 10 - _player2.ExtraBlocks) * 25;
 
                                         for (int index = 0; index < _player2.ExtraBlocks; index++)
                                         {
@@ -584,13 +590,6 @@ namespace MatchingFrenzy
                                                     colorToDrop = Color.White;
                                                     break;
                                             }
-
-                                            // The random offset keeps the whole row inside nine
-                                            // columns. With 3 blocks the start shift is 0 to 6
-                                            // cells, so the last block's x is at most 415 + 150 +
-                                            // 75 = 640. With 9 blocks Next(0, 1) gives 0 and the
-                                            // row fills 440 to 640.
-                                            int randomPosition = new Random(seed).Next(0, 10 - _player2.ExtraBlocks) * 25;
 
                                             _player2.ExtraBlocksToDrop.Add(new Block()
                                             {
@@ -1080,6 +1079,10 @@ namespace MatchingFrenzy
                 // computer's side.
                 int seed = (int)DateTime.Now.Ticks;
                 Random random = new Random(seed);
+                // Same placement rule as the computer's side: x = leftBounds - 25 + shift +
+                // (index + 1) * 25. The first block lands in the left column plus a random
+                // shift of up to 9 - ExtraBlocks cells.
+                int randomPosition = new Random(seed).Next(0, 10 - player.ExtraBlocks) * 25;
 
                 for (int index = 0; index < player.ExtraBlocks; index++)
                 {
@@ -1100,11 +1103,6 @@ namespace MatchingFrenzy
                             colorToDrop = Color.White;
                             break;
                     }
-
-                    // Same placement rule as the computer's side: x = leftBounds - 25 + shift +
-                    // (index + 1) * 25. The first block lands in the left column plus a random
-                    // shift of up to 9 - ExtraBlocks cells.
-                    int randomPosition = new Random(seed).Next(0, 10 - player.ExtraBlocks) * 25;
 
                     player.ExtraBlocksToDrop.Add(new Block()
                     {
